@@ -160,13 +160,21 @@ namespace Tests
         }
 
         [Fact]
-        public void AMailWithoutAttachmentsGetsOutlooksOwnReplyWhichMarksNothingWhenSent()
+        public void AMailWithoutAttachmentsGetsOutlooksOwnReply()
         {
             Select(2);
             var reply = (_MailItem)Inline(() => SendKeys.SendWait("^r"));
             Assert.Equal("RE: Lunch on Friday?", reply.Subject);
             Assert.DoesNotContain(reply.PropertyAccessor.Keys, k => k.StartsWith(Tag + "65"));
-            Click(explorer, "Send");
+        }
+
+        [Fact]
+        public void ASentForwardWithoutTheOriginalsMessageIdMarksNothing()
+        {
+            Mail("00000002").PropertyAccessor.Remove(Tag + "1035001F");
+            Select(1);
+            Click(explorer, "Reply");
+            Click(Application.OpenForms.OfType<Inspector>().Single(), "Send");
             Assert.DoesNotContain(Tag + "10800003", File.ReadAllText(store));
         }
 

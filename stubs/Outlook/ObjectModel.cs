@@ -135,11 +135,13 @@ namespace Microsoft.Office.Interop.Outlook
         /// <summary>Raised with each item put into the folder.</summary>
         public event Action<object> ItemAdd;
 
-        internal void Add(_MailItem mail)
+        /// <summary>Puts mail into the folder; stored runs before the folder's listeners hear of it.</summary>
+        internal void Add(_MailItem mail, Action stored = null)
         {
             mail.Folder = this;
             mail.EntryID = mail.EntryID ?? Guid.NewGuid().ToString("N").ToUpperInvariant();
             Items.Add(mail);
+            stored?.Invoke();
             ItemAdd?.Invoke(mail);
         }
     }
@@ -268,8 +270,7 @@ namespace Microsoft.Office.Interop.Outlook
         internal void Send()
         {
             Sent = true;
-            app.Session.SentItems.Add(this);
-            app.Session.Save();
+            app.Session.SentItems.Add(this, app.Session.Save);
         }
 
         /// <summary>Raises the reply or reply-all event with the response; true when it was cancelled.</summary>
