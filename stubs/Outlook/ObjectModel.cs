@@ -82,6 +82,8 @@ namespace Microsoft.Office.Interop.Outlook
         private static void Main(string[] args)
         {
             Application.EnableVisualStyles();
+            // An error that an add-in lets through is shown, and Outlook goes on, as over COM.
+            Application.ThreadException += (s, e) => MessageBox.Show(e.Exception.Message, "Add-in error");
             var app = new _Application(args[0]);
             using (var addinsKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Outlook\Addins"))
                 foreach (var progId in addinsKey?.GetSubKeyNames() ?? new string[0])
