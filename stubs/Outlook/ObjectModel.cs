@@ -107,9 +107,8 @@ namespace Microsoft.Office.Interop.Outlook
             this.file = file;
             foreach (var block in Regex.Split(File.ReadAllText(file).Replace("\r", ""), @"\n\s*\n").Where(b => b.Trim() != ""))
             {
-                var folder = Inbox;
-                var mail = _MailItem.Parse(app, block, name => folder = name == SentItems.Name ? SentItems : Inbox);
-                folder.Add(mail);
+                var mail = _MailItem.Parse(app, block, out string folder);
+                (folder == SentItems.Name ? SentItems : Inbox).Add(mail);
             }
         }
 
@@ -284,9 +283,10 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         /// <summary>One block of the store file.</summary>
-        internal static _MailItem Parse(_Application app, string block, Action<string> folder)
+        internal static _MailItem Parse(_Application app, string block, out string folder)
         {
             var mail = new _MailItem(app) { Sent = true };
+            folder = null;
             foreach (var line in block.Split('\n'))
             {
                 int colon = line.IndexOf(": ");
@@ -294,7 +294,7 @@ namespace Microsoft.Office.Interop.Outlook
                     continue;
                 string name = line.Substring(0, colon), value = line.Substring(colon + 2).Trim();
                 var list = value.Split(';').Select(v => v.Trim()).Where(v => v != "");
-                if (name == "Folder") folder(value);
+                if (name == "Folder") folder = value;
                 else if (name == "From") mail.From = value;
                 else if (name == "To" || name == "Cc") mail.Recipients.AddRange(list.Select(r => Recipient.Parse(r, name == "To" ? 1 : 2)));
                 else if (name == "Subject") mail.subject = value;
