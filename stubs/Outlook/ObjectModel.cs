@@ -121,9 +121,11 @@ namespace Microsoft.Office.Interop.Outlook
             throw new ArgumentException("No such default folder: " + folder);
         }
 
-        public object GetItemFromID(string entryId) => Inbox.Items.Concat(SentItems.Items).First(m => m.EntryID == entryId);
+        private IEnumerable<_MailItem> Mails => Inbox.Items.Concat(SentItems.Items);
 
-        internal void Save() => File.WriteAllText(file, string.Concat(Inbox.Items.Concat(SentItems.Items).Select(m => m.Format() + "\r\n\r\n")));
+        public object GetItemFromID(string entryId) => Mails.First(m => m.EntryID == entryId);
+
+        internal void Save() => File.WriteAllText(file, string.Concat(Mails.Select(m => m.Format() + "\r\n\r\n")));
     }
 
     public class MAPIFolder
