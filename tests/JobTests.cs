@@ -69,7 +69,7 @@ namespace Tests
         private static void Click(Form window, string button) =>
             window.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == button).PerformClick();
 
-        private static _MailItem Opened() => (_MailItem)Application.OpenForms.OfType<Inspector>().Single().CurrentItem;
+        private static Inspector Opened() => Application.OpenForms.OfType<Inspector>().Single();
 
         /// <summary>The response that the action opens in-line in the Reading Pane, if any.</summary>
         private object Inline(Action action)
@@ -103,7 +103,7 @@ namespace Tests
             Select(1);
             Click(explorer, "Reply");
             app.Quit();
-            Click(Application.OpenForms.OfType<Inspector>().Single(), "Send");
+            Click(Opened(), "Send");
             Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => Mail("00000002").PropertyAccessor.GetProperty(Tag + "10800003"));
         }
 
@@ -113,7 +113,7 @@ namespace Tests
             var original = Mail("00000001");
             Select(0);
             Assert.Null(Inline(() => Click(explorer, "Reply All")));
-            var forward = Opened();
+            var forward = (_MailItem)Opened().CurrentItem;
             Assert.Equal(new[] { "report.pdf", "figures.xlsx" }, forward.Attachments);
             Assert.Equal(new[] { "alice@example.com 1", "me@example.com 1", "bob@example.com 1", "carol@example.com 2" },
                 forward.Recipients.Select(r => r.AddressEntry + " " + r.Type));
@@ -144,7 +144,7 @@ namespace Tests
             explorer.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<CheckBox>().Single().Checked = paneShown;
             Select(1);
             Assert.Null(Inline(() => SendKeys.SendWait("^r")));
-            Assert.Equal("102", Opened().PropertyAccessor.GetProperty(Tag + "6556001E"));
+            Assert.Equal("102", ((_MailItem)Opened().CurrentItem).PropertyAccessor.GetProperty(Tag + "6556001E"));
         }
 
         [Fact]
@@ -152,7 +152,7 @@ namespace Tests
         {
             Select(1);
             Click(explorer, "Reply");
-            Click(Application.OpenForms.OfType<Inspector>().Single(), "Send");
+            Click(Opened(), "Send");
             var original = (_MailItem)new _Application(store).GetNamespace("MAPI").GetItemFromID("00000002");
             Assert.Equal(261, original.PropertyAccessor.GetProperty(Tag + "10800003"));
             Assert.Equal(102, original.PropertyAccessor.GetProperty(Tag + "10810003"));
@@ -174,7 +174,7 @@ namespace Tests
             Mail("00000002").PropertyAccessor.Remove(Tag + "1035001F");
             Select(1);
             Click(explorer, "Reply");
-            Click(Application.OpenForms.OfType<Inspector>().Single(), "Send");
+            Click(Opened(), "Send");
             Assert.DoesNotContain(Tag + "10800003", File.ReadAllText(store));
         }
 
