@@ -447,6 +447,25 @@ namespace ReplyWithAtt
                                 {
                                     oMailItemMailItemReceived = oMailItem;
                                 }
+
+                                try
+                                {
+                                    Marshal.ReleaseComObject(oAttachments);
+                                }
+                                catch
+                                {
+                                }
+                            }
+
+                            if (oMailItemMailItemReceived == null)
+                            {
+                                try
+                                {
+                                    Marshal.ReleaseComObject(oMailItem);
+                                }
+                                catch
+                                {
+                                }
                             }
                         }
                     }
@@ -638,7 +657,7 @@ namespace ReplyWithAtt
 
                                 try
                                 {
-                                    oMailItem = oExplorerSelection[1] as Outlook._MailItem;
+                                    oMailItem = oAny as Outlook._MailItem;
                                 }
                                 catch
                                 {
@@ -648,7 +667,8 @@ namespace ReplyWithAtt
                                 {
                                     // Only sent items get the single-item hook. It is replaced
                                     // rather than stacked, so at most one item is connected at a
-                                    // time.
+                                    // time. The hook releases the item it holds when its
+                                    // connection is removed.
                                     if (oMailItem.Sent)
                                     {
                                         if (SingleItemEvents.IsConnected)
@@ -656,7 +676,9 @@ namespace ReplyWithAtt
                                             SingleItemEvents.RemoveConnection();
                                         }
                                         SingleItemEvents.ConnectTo(oMailItem, true);
-
+                                    }
+                                    else
+                                    {
                                         try
                                         {
                                             Marshal.ReleaseComObject(oMailItem);
@@ -664,6 +686,16 @@ namespace ReplyWithAtt
                                         catch
                                         {
                                         }
+                                    }
+                                }
+                                else
+                                {
+                                    try
+                                    {
+                                        Marshal.ReleaseComObject(oAny);
+                                    }
+                                    catch
+                                    {
                                     }
                                 }
                             }
