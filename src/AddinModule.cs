@@ -335,7 +335,7 @@ namespace ReplyWithAtt
 
                         if (oForwardMailItem != null)
                         {
-                            ConvertMessage(oRecipients, sSubj, oMailItemMailItemReceived, (Outlook._MailItem)oForwardMailItem, sPR_LAST_VERB_EXECUTED);
+                            ConvertMessage(oRecipients, sSubj, oMailItemMailItemReceived, oForwardMailItem, sPR_LAST_VERB_EXECUTED);
 
                             oForwardMailItem.Display(Type.Missing);// + UI For Outlook
 
@@ -516,7 +516,7 @@ namespace ReplyWithAtt
                         // still copy.
                         Outlook.Recipient oRecipientNew = oMailItemForward.Recipients.Add(oRecipient.Name);
                         oRecipientNew.AddressEntry = oRecipient.AddressEntry;
-                        oRecipientNew.Type = (int)oRecipient.Type;
+                        oRecipientNew.Type = oRecipient.Type;
                     }
                     catch
                     {
@@ -771,7 +771,7 @@ namespace ReplyWithAtt
 
                                 // The recipients and subject come from the reply captured in
                                 // HandleReplies before the keystroke was sent.
-                                ConvertMessage(oRecipients, sSubj, oMailItemMailItemReceived, (Outlook._MailItem)oMailItem, sPR_LAST_VERB_EXECUTED);
+                                ConvertMessage(oRecipients, sSubj, oMailItemMailItemReceived, oMailItem, sPR_LAST_VERB_EXECUTED);
 
                                 try
                                 {
