@@ -495,11 +495,11 @@ namespace ReplyWithAtt
         {
             Outlook.PropertyAccessor oProp = oMailItemReceived.PropertyAccessor;
 
-            string sPR_LAST_VERB_SURFACED = null;
+            string sPR_INTERNET_MESSAGE_ID = null;
 
             try
             {
-                sPR_LAST_VERB_SURFACED = (string)oProp.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x1035001F");
+                sPR_INTERNET_MESSAGE_ID = (string)oProp.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x1035001F");
             }
             catch
             {
@@ -583,11 +583,11 @@ namespace ReplyWithAtt
 
             // Copied only when the original had a value, because ItemAdd skips any sent item where
             // this property is empty.
-            if (!String.IsNullOrEmpty(sPR_LAST_VERB_SURFACED))
+            if (!String.IsNullOrEmpty(sPR_INTERNET_MESSAGE_ID))
             {
                 try
                 {
-                    oProp.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x6559001E", sPR_LAST_VERB_SURFACED);
+                    oProp.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x6559001E", sPR_INTERNET_MESSAGE_ID);
                 }
                 catch
                 {
@@ -880,29 +880,29 @@ namespace ReplyWithAtt
                     {
                     }
 
-                    string sPR_INTERNET_REFERENCES = null;
+                    string sEntryIDReceived = null;
                     try
                     {
-                        sPR_INTERNET_REFERENCES = (string)oProp.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x6557001E");
+                        sEntryIDReceived = (string)oProp.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x6557001E");
                     }
                     catch
                     {
                     }
 
-                    string sPR_ORIGINAL_DISPLAY_BCC = null;
+                    string sPR_INTERNET_MESSAGE_ID = null;
                     try
                     {
-                        sPR_ORIGINAL_DISPLAY_BCC = (string)oProp.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x6559001E");
+                        sPR_INTERNET_MESSAGE_ID = (string)oProp.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x6559001E");
                     }
                     catch
                     {
                     }
 
                     // Acts only on items this add-in converted: it stamped the received item's
-                    // EntryID, a verb of "102" or "103", and the source message's
-                    // last-verb-surfaced value onto the forward before it was sent. Any other sent
+                    // EntryID, a verb of "102" or "103", and the source message's Internet
+                    // message id onto the forward before it was sent. Any other sent
                     // mail lacks at least one of these and is left alone.
-                    if (!String.IsNullOrEmpty(sPR_INTERNET_REFERENCES) && (sPR_LAST_VERB_EXECUTED == "102" || sPR_LAST_VERB_EXECUTED == "103") && !String.IsNullOrEmpty(sPR_ORIGINAL_DISPLAY_BCC))
+                    if (!String.IsNullOrEmpty(sEntryIDReceived) && (sPR_LAST_VERB_EXECUTED == "102" || sPR_LAST_VERB_EXECUTED == "103") && !String.IsNullOrEmpty(sPR_INTERNET_MESSAGE_ID))
                     {
                         Outlook._MailItem oMailItemReceived = null;
 
@@ -910,7 +910,7 @@ namespace ReplyWithAtt
                         {
                             // Depends on oNS set at startup. If the namespace was never obtained,
                             // the lookup throws, the error is caught, and nothing is marked.
-                            oMailItemReceived = AddinModule.CurrentInstance.oNS.GetItemFromID(sPR_INTERNET_REFERENCES) as Outlook._MailItem;
+                            oMailItemReceived = AddinModule.CurrentInstance.oNS.GetItemFromID(sEntryIDReceived) as Outlook._MailItem;
                         }
                         catch
                         {
@@ -928,7 +928,7 @@ namespace ReplyWithAtt
                                 // to the original is not stored.
                                 oProp.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x10800003", 261);
                                 oProp.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x10810003", int.Parse(sPR_LAST_VERB_EXECUTED));
-                                oProp.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x1042001F", sPR_ORIGINAL_DISPLAY_BCC);
+                                oProp.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x1042001F", sPR_INTERNET_MESSAGE_ID);
 
                                 oMailItemReceived.Save();
                             }
