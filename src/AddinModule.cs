@@ -202,9 +202,9 @@ namespace ReplyWithAtt
             // Null unless exactly one mail item is selected and it has at least one attachment. In
             // that case nothing is converted, bResult stays false, and the normal reply goes
             // ahead.
-            Outlook._MailItem oMailItemMailItemReceived = GetReceivedItem();
+            Outlook._MailItem oMailItemReceived = GetReceivedItem();
 
-            if (oMailItemMailItemReceived != null)
+            if (oMailItemReceived != null)
             {
                 Outlook._MailItem oMailItemResponse = null;
 
@@ -212,11 +212,11 @@ namespace ReplyWithAtt
                 {
                     if (sAction == "Reply")
                     {
-                        oMailItemResponse = oMailItemMailItemReceived.Reply();
+                        oMailItemResponse = oMailItemReceived.Reply();
                     }
                     else
                     {
-                        oMailItemResponse = oMailItemMailItemReceived.ReplyAll();
+                        oMailItemResponse = oMailItemReceived.ReplyAll();
                     }
                 }
                 catch
@@ -327,7 +327,7 @@ namespace ReplyWithAtt
 
                         try
                         {
-                            oForwardMailItem = oMailItemMailItemReceived.Forward();
+                            oForwardMailItem = oMailItemReceived.Forward();
                         }
                         catch
                         {
@@ -335,7 +335,7 @@ namespace ReplyWithAtt
 
                         if (oForwardMailItem != null)
                         {
-                            ConvertMessage(oRecipients, sSubj, oMailItemMailItemReceived, oForwardMailItem, sPR_LAST_VERB_EXECUTED);
+                            ConvertMessage(oRecipients, sSubj, oMailItemReceived, oForwardMailItem, sPR_LAST_VERB_EXECUTED);
 
                             oForwardMailItem.Display(Type.Missing);// + UI For Outlook
 
@@ -354,7 +354,7 @@ namespace ReplyWithAtt
 
                 try
                 {
-                    Marshal.ReleaseComObject(oMailItemMailItemReceived);
+                    Marshal.ReleaseComObject(oMailItemReceived);
                 }
                 catch
                 {
@@ -392,7 +392,7 @@ namespace ReplyWithAtt
 
         private Outlook._MailItem GetReceivedItem()
         {
-            Outlook._MailItem oMailItemMailItemReceived = null;
+            Outlook._MailItem oMailItemReceived = null;
 
             Outlook.Explorer oFolderExplorer = null;
 
@@ -445,7 +445,7 @@ namespace ReplyWithAtt
                             {
                                 if (oAttachments.Count > 0)//+ Received Message has 1+ attachments
                                 {
-                                    oMailItemMailItemReceived = oMailItem;
+                                    oMailItemReceived = oMailItem;
                                 }
 
                                 try
@@ -457,7 +457,7 @@ namespace ReplyWithAtt
                                 }
                             }
 
-                            if (oMailItemMailItemReceived == null)
+                            if (oMailItemReceived == null)
                             {
                                 try
                                 {
@@ -488,7 +488,7 @@ namespace ReplyWithAtt
                 }
             }
 
-            return oMailItemMailItemReceived;
+            return oMailItemReceived;
         }
 
         private void ConvertMessage(Outlook.Recipients oRecipients, string sSubj, Outlook._MailItem oMailItemReceived, Outlook._MailItem oMailItemForward, string sPR_LAST_VERB_EXECUTED)
@@ -748,17 +748,17 @@ namespace ReplyWithAtt
                     {
                         if (oExplorerSelection.Count == 1)
                         {
-                            Outlook._MailItem oMailItemMailItemReceived = null;
+                            Outlook._MailItem oMailItemReceived = null;
 
                             try
                             {
-                                oMailItemMailItemReceived = oExplorerSelection[1] as Outlook._MailItem;
+                                oMailItemReceived = oExplorerSelection[1] as Outlook._MailItem;
                             }
                             catch
                             {
                             }
 
-                            if (oMailItemMailItemReceived != null)
+                            if (oMailItemReceived != null)
                             {
                                 string sPR_LAST_VERB_EXECUTED = "102";
 
@@ -771,11 +771,11 @@ namespace ReplyWithAtt
 
                                 // The recipients and subject come from the reply captured in
                                 // HandleReplies before the keystroke was sent.
-                                ConvertMessage(oRecipients, sSubj, oMailItemMailItemReceived, oMailItem, sPR_LAST_VERB_EXECUTED);
+                                ConvertMessage(oRecipients, sSubj, oMailItemReceived, oMailItem, sPR_LAST_VERB_EXECUTED);
 
                                 try
                                 {
-                                    Marshal.ReleaseComObject(oMailItemMailItemReceived);
+                                    Marshal.ReleaseComObject(oMailItemReceived);
                                 }
                                 catch
                                 {
